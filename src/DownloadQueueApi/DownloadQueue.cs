@@ -128,7 +128,7 @@ namespace DownloadQueueApi
             return jobs.GetAll();
         }
 
-        public static List<FileDownloadJob> GetDownloadJobs(FileDownloadJob.DownloadState state)
+        public static List<FileDownloadJob> GetJobsInState(FileDownloadJob.DownloadState state)
         {
             return jobs.GetByState(state);
         }

@@ -11,8 +11,6 @@ using Belrabex.Utilities;
 
 namespace BELRABEX.DownloadManager.Lib
 {
-    public delegate void OnJobAdded(FileDownloadJob job);
-
     /// <summary>
     /// Some static convenience methods for interacting with the DownloadManager
     /// </summary>
