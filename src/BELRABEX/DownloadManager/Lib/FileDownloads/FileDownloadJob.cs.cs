@@ -469,6 +469,8 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
             // HttpWebRequest.Timeout is in milliseconds.
             _request.Timeout = TimeoutThreshold;
             _request.Method = "HEAD";
+            // The HEAD asks for the rest of the file from the bytes already on disk.
+            _request.AddRange(bytes);
             _response = (HttpWebResponse)_request.GetResponse();
 
             int status = (int)_response.StatusCode;
