@@ -217,10 +217,10 @@ namespace BELRABEX.DownloadManager.Lib
                     foreach (FileDownloadJob existingJob in DownloadQueue.GetJobsInState(FileDownloadJob.DownloadState.INPROGRESS))
                     {
                         // A job displaces at most one running job, and only one that is resumable
-                        // and has a strictly lower numeric priority. For example, priority 2
-                        // requeues a resumable priority-1 job, but equal priorities never displace
-                        // each other.
-                        if (existingJob.SupportsResume && (int)existingJob.Priority < (int)job.Priority)
+                        // and has a strictly higher numeric priority (HIGH = 1). For example,
+                        // priority 1 requeues a resumable priority-2 job, but equal priorities never
+                        // displace each other.
+                        if (existingJob.SupportsResume && (int)existingJob.Priority > (int)job.Priority)
                         {
                             existingJob.Requeue();
                             startJob = true;
