@@ -237,7 +237,7 @@ namespace DownloadQueueCore
 
                 foreach (var item in _jobs)
                 {
-                    if (item.Context.Equals(context))
+                    if (item.Context != null && item.Context.Equals(context))
                         contextJobs.Add(item);
                 }
             }
