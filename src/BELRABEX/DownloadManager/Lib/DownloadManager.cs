@@ -195,6 +195,8 @@ namespace BELRABEX.DownloadManager.Lib
                 // settings later affects only jobs added afterwards.
                 job.RetryLimit = DownloadManager.JobRetryLimit;
                 job.SetBrokenWaitMilliseconds(DownloadManager.JobRetryInterval);
+                job.TimeoutThreshold = DownloadManager.JobTimeoutThreshold;
+                job.Proxy = DownloadManager.Proxy;
                 // Each job gets a random agent. UserAgents must be non-null with at least one
                 // entry, or the index throws.
                 job.SetUserAgent(DownloadManager.UserAgents[new Random().Next(DownloadManager.UserAgents.Count)]);

@@ -468,6 +468,7 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
             _request = (HttpWebRequest)this.FileDownload.SourceURL.ToWebReq(this.GetUserAgent());
             // HttpWebRequest.Timeout is in milliseconds.
             _request.Timeout = TimeoutThreshold;
+            if (this.Proxy != null) _request.Proxy = this.Proxy;
             _request.Method = "HEAD";
             // The HEAD asks for the rest of the file from the bytes already on disk.
             _request.AddRange(bytes);
@@ -558,6 +559,7 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
                 //Set up for downloading filestream
                 _request = (HttpWebRequest)this.FileDownload.SourceURL.ToWebReq(this.GetUserAgent());
                 _request.Timeout = TimeoutThreshold;
+                if (this.Proxy != null) _request.Proxy = this.Proxy;
                 _request.Method = "GET";
                
                 if (this.SupportsResume)
