@@ -30,6 +30,7 @@ namespace BELRABEX.DownloadManager.Lib.Tests
             Assert.Empty(DownloadManager.GetByState(FileDownloadJob.DownloadState.INPROGRESS));
             DownloadManager.ConcurrentDownloadLimit = 1;
             DownloadManager.TryStartNextJob(FileDownloadJob.DownloadState.QUEUED);
+            DownloadManager.ConcurrentDownloadLimit = 0;
             WaitFor(() => high.State == FileDownloadJob.DownloadState.COMPLETED);
             Assert.Equal(2, DownloadManager.GetAll().Count);
         }

@@ -21,6 +21,7 @@ namespace BELRABEX.DownloadManager.Lib.Tests
 
             FileDownloadJob job = this.Job("agent");
             DownloadManager.AddDownload(job);
+            WaitFor(() => job.Progress > 0);
             FileDownloadJob dropped = this.Job("dropped");
             DownloadManager.AddDownload(dropped);
             Assert.Null(DownloadManager.GetJobByID(dropped.FileDownload.ID));
@@ -34,7 +35,6 @@ namespace BELRABEX.DownloadManager.Lib.Tests
         public void ProxyAndTimeoutReachTheRequests()
         {
             DownloadManager.Proxy = new WebProxy(this.Server.BaseUrl);
-            DownloadManager.JobTimeoutThreshold = 500;
             DownloadManager.JobRetryLimit = 0;
             this.Server.AddFile("proxied.bin", 1000);
             FileDownloadJob proxied = new FileDownloadJob(new FileDownload("http://files.invalid/proxied.bin", this.Folder, "proxied"), FileDownloadJob.DownloadPriority.NORMAL);
@@ -42,6 +42,7 @@ namespace BELRABEX.DownloadManager.Lib.Tests
             WaitFor(() => proxied.State == FileDownloadJob.DownloadState.COMPLETED);
 
             // The server answers after 3 s; the 500 ms timeout gives up first.
+            DownloadManager.JobTimeoutThreshold = 500;
             this.Server.ResponseDelay = 3000;
             FileDownloadJob slow = this.Job("proxied");
             DownloadManager.AddDownload(slow);

@@ -63,7 +63,7 @@ namespace BELRABEX.DownloadManager.Lib.Tests
                     new Thread(() => this.Serve(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception ex) when (ex is SocketException || ex is InvalidOperationException)
             {
                 // The listener was stopped.
             }
@@ -111,9 +111,9 @@ namespace BELRABEX.DownloadManager.Lib.Tests
                         stream.Write(body, (int)i, (int)Math.Min(8192, body.Length - i));
                     }
                 }
-                catch (IOException)
+                catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is NullReferenceException)
                 {
-                    // The client went away part way, as a paused or stopped download does.
+                    // The client went away, as a paused or stopped download does, or the server was stopped.
                 }
             }
         }
