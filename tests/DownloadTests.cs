@@ -1,6 +1,7 @@
 using BELRABEX.DownloadManager.Lib.FileDownloads;
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Threading;
 using Xunit;
 
@@ -14,6 +15,7 @@ namespace BELRABEX.DownloadManager.Lib.Tests
             byte[] named = this.Server.AddFile("named.bin", 30000);
             byte[] unnamed = this.Server.AddFile("unnamed.bin", 20000);
             FileDownloadJob first = new FileDownloadJob(new FileDownload(this.Server.BaseUrl + "named.bin", this.Folder, "my file"), FileDownloadJob.DownloadPriority.NORMAL);
+            first.FileDownload.MD5 = Convert.ToHexString(MD5.HashData(named)).ToLower();
             FileDownloadJob second = new FileDownloadJob(new FileDownload(this.Server.BaseUrl + "unnamed.bin", this.Folder, ""), FileDownloadJob.DownloadPriority.NORMAL);
             int added = 0, completed = 0, exited = 0, progressed = 0;
             DownloadManager.OnJobAdded += sender => Interlocked.Increment(ref added);
