@@ -5,7 +5,7 @@ namespace Belrabex.Utilities
     public static class OSInfo
     {
         /// <summary>
-        /// Returns a text naming the operating system and its version, for example "Linux 6.1.0 #1 SMP".
+        /// Returns a text naming the operating system and its version, as the runtime describes it.
         /// </summary>
         public static string GetOsInfo()
         {
