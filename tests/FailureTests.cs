@@ -1,4 +1,5 @@
 using BELRABEX.DownloadManager.Lib.FileDownloads;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -37,6 +38,21 @@ namespace BELRABEX.DownloadManager.Lib.Tests
             Assert.Equal(2, errors);
             // The first try and JobRetryLimit retries.
             Assert.Equal(2, this.Server.Requests.Count(request => request.StartsWith("HEAD /missing.bin")));
+        }
+
+        [Fact]
+        public void ADownloadCutShortIsRetriedFromAServerWithoutRanges()
+        {
+            DownloadManager.JobRetryInterval = 100;
+            this.Server.IgnoreRanges = true;
+            this.Server.CutAt = 10000;
+            byte[] cut = this.Server.AddFile("cut.bin", 30000);
+            FileDownloadJob job = this.Job("cut");
+            DownloadManager.AddDownload(job);
+
+            WaitFor(() => job.State == FileDownloadJob.DownloadState.COMPLETED);
+            Assert.Equal(cut, File.ReadAllBytes(job.FileDownload.CompletePath));
+            Assert.Equal(2, this.Server.Requests.Count(request => request.StartsWith("GET /cut.bin")));
         }
     }
 }

@@ -30,6 +30,17 @@ namespace BELRABEX.DownloadManager.Lib.Tests
         public int ResponseDelay;
 
         /// <summary>
+        /// Answers a ranged request with the whole file and no Accept-Ranges, as a server without
+        /// range support does.
+        /// </summary>
+        public bool IgnoreRanges;
+
+        /// <summary>
+        /// When set, the next GET is sent without Content-Length and closed after this many bytes.
+        /// </summary>
+        public int CutAt;
+
+        /// <summary>
         /// "METHOD /path User-Agent" of every request, in order.
         /// </summary>
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
@@ -96,19 +107,20 @@ namespace BELRABEX.DownloadManager.Lib.Tests
                         status = "404 Not Found";
                         body = new byte[0];
                     }
-                    else if (headers.TryGetValue("Range", out string range))
+                    else if (!this.IgnoreRanges && headers.TryGetValue("Range", out string range))
                     {
                         start = long.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
                         status = "206 Partial Content";
                         contentRange = "Content-Range: bytes " + start + "-" + (body.Length - 1) + "/" + body.Length + "\r\n";
                     }
 
-                    stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\n" + contentRange + "Content-Length: " + (body.Length - start)
-                        + "\r\nAccept-Ranges: bytes\r\nConnection: close\r\n\r\n"));
-                    for (long i = start; requestLine[0] == "GET" && i < body.Length; i += 8192)
+                    long end = requestLine[0] == "GET" && this.CutAt > 0 ? Interlocked.Exchange(ref this.CutAt, 0) : body.Length;
+                    stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\n" + contentRange + (end < body.Length ? "" : "Content-Length: " + (body.Length - start) + "\r\n")
+                        + (this.IgnoreRanges ? "" : "Accept-Ranges: bytes\r\n") + "Connection: close\r\n\r\n"));
+                    for (long i = start; requestLine[0] == "GET" && i < end; i += 8192)
                     {
                         Thread.Sleep(this.ChunkDelay);
-                        stream.Write(body, (int)i, (int)Math.Min(8192, body.Length - i));
+                        stream.Write(body, (int)i, (int)Math.Min(8192, end - i));
                     }
                 }
                 catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is NullReferenceException)

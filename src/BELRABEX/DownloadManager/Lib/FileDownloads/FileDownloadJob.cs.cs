@@ -302,6 +302,12 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
             {
                 _dlState = DownloadState.COMPLETED;
             }
+            else if (_dlState == DownloadState.INPROGRESS)
+            {
+                // The response ended before the full file, so the attempt failed like a request
+                // that threw.
+                _dlState = GetRetryCount() < RetryLimit ? DownloadState.BROKEN : DownloadState.DEAD;
+            }
         }
 
         public void Pause()
@@ -490,10 +496,11 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
 
             if (int.TryParse(_response.Headers.Get("Content-Length"), out remoteFileSize))
             {
-                // The expected size is the reported length plus the bytes this job already wrote;
-                // for example, 1000 written plus a Content-Length of 4000 gives FileSize 5000. A
-                // missing header, or one that does not parse as an int, leaves FileSize unchanged.
-                this.FileDownload.FileSize = remoteFileSize + bytes;
+                // A 206 reports the rest of the file, so the bytes this job already wrote are added;
+                // for example, 1000 written plus a Content-Length of 4000 gives FileSize 5000. A 200
+                // reports the whole file. A missing header, or one that does not parse as an int,
+                // leaves FileSize unchanged.
+                this.FileDownload.FileSize = remoteFileSize + (status == 206 ? bytes : 0);
             }
 
             // A negative size gives CORRUPTED, which is terminal and is not retried.
