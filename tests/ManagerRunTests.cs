@@ -1,4 +1,5 @@
 using BELRABEX.DownloadManager.Lib.FileDownloads;
+using System.Threading;
 using Xunit;
 
 namespace BELRABEX.DownloadManager.Lib.Tests
@@ -20,6 +21,20 @@ namespace BELRABEX.DownloadManager.Lib.Tests
 
             DownloadManager.Pause();
             Assert.Equal(FileDownloadJob.DownloadState.PAUSED, first.State);
+            Assert.Equal(FileDownloadJob.DownloadState.QUEUED, second.State);
+
+            // Paused, the manager starts no job by itself: not one just added, nor a queued one when
+            // a forced job finishes.
+            this.Server.AddFile("forced.bin", 10000);
+            FileDownloadJob forced = this.Job("forced");
+            bool exited = false;
+            forced.OnExiting += sender => exited = true;
+            DownloadManager.AddDownload(forced);
+            Thread.Sleep(300);
+            Assert.Equal(FileDownloadJob.DownloadState.QUEUED, forced.State);
+            DownloadManager.ForceStart(forced.FileDownload.ID);
+            WaitFor(() => exited);
+            Thread.Sleep(300);
             Assert.Equal(FileDownloadJob.DownloadState.QUEUED, second.State);
 
             DownloadManager.Start();

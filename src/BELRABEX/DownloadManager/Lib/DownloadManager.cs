@@ -231,9 +231,10 @@ namespace BELRABEX.DownloadManager.Lib
                     }
                 }
 
-                // Even with a free slot, the job starts only if DownloadQueue.IsReady allows it.
-                // Otherwise it stays in the queue for TryStartNextJob to pick up.
-                if (startJob && DownloadQueue.IsReady(job))
+                // Even with a free slot, the job starts only if the manager is started and
+                // DownloadQueue.IsReady allows it. Otherwise it stays in the queue for
+                // TryStartNextJob to pick up.
+                if (DownloadManager.Started && startJob && DownloadQueue.IsReady(job))
                     new Thread(job.Start).Start();
             }
         }
@@ -444,7 +445,7 @@ namespace BELRABEX.DownloadManager.Lib
   /// Tries to start the next job in the queue that is in the requested state.
   /// 
   /// This method will do nothing if there aren't any available jobs in the requested
-  /// state, or if we are currently at our concurrent download limit
+  /// state, if we are currently at our concurrent download limit, or if the manager is paused
   /// </summary>
   /// <param name="state">The state we should look for more downloads in</param>
   public static void TryStartNextJob(FileDownloadJob.DownloadState state)
@@ -453,7 +454,7 @@ namespace BELRABEX.DownloadManager.Lib
    lock (locker)
    {
     FileDownloadJob nextJob = GetNextJob(state);
-    if (nextJob != null && DownloadQueue.CountInProgress() < DownloadManager.ConcurrentDownloadLimit)
+    if (nextJob != null && DownloadManager.Started && DownloadQueue.CountInProgress() < DownloadManager.ConcurrentDownloadLimit)
     {
         log.Debug("Starting next job: " + nextJob.FileDownload.Name);
         new Thread(nextJob.Start).Start();
@@ -515,16 +516,16 @@ namespace BELRABEX.DownloadManager.Lib
                 // Start any inactive jobs, up to any concurrent job limit
                 if (!DownloadManager.Started)
                 {
+                    // Set first, as TryStartNextJob starts nothing while the manager is paused.
+                    // A second Start call then does nothing.
+                    DownloadManager.Started = true;
+
                     // j is computed once as the number of free slots. For example, a limit of 4
                     // with 1 running gives 3 attempts. If more jobs are running than the limit
                     // allows, j is negative and nothing starts. Each attempt rechecks the limit
                     // inside TryStartNextJob.
                     for (int i = 0, j = DownloadManager.ConcurrentDownloadLimit - DownloadQueue.CountInProgress(); i < j; i++)
                         DownloadManager.TryStartNextJob(FileDownloadJob.DownloadState.QUEUED);
-
-                    // This is only reached when the flag was false, so a second Start call does
-                    // nothing.
-                    DownloadManager.Started = true;
                 }
             }
         }
@@ -541,12 +542,12 @@ namespace BELRABEX.DownloadManager.Lib
             {
                 if (!DownloadManager.Started)
                 {
-                    // Uses the same slot count as Start but takes PAUSED jobs only. Queued jobs
-                    // are not started by this pass.
-                    for (int i = 0, j = DownloadManager.ConcurrentDownloadLimit - DownloadQueue.CountInProgress(); i < j; i++)
-                        DownloadManager.TryStartNextJob(FileDownloadJob.DownloadState.PAUSED);
-
                     DownloadManager.Started = true;
+
+                    // Uses the same slot count as Start and takes PAUSED jobs first; slots left
+                    // over go to jobs queued while the manager was paused.
+                    for (int i = 0, j = DownloadManager.ConcurrentDownloadLimit - DownloadQueue.CountInProgress(); i < j; i++)
+                        DownloadManager.TryStartNextJob(DownloadManager.GetNextJob(FileDownloadJob.DownloadState.PAUSED) != null ? FileDownloadJob.DownloadState.PAUSED : FileDownloadJob.DownloadState.QUEUED);
                 }
             }
         }
