@@ -1,5 +1,6 @@
 using BELRABEX.DownloadManager.Lib.FileDownloads;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace BELRABEX.DownloadManager.Lib.Tests
@@ -40,6 +41,24 @@ namespace BELRABEX.DownloadManager.Lib.Tests
             WaitFor(() => job.State == FileDownloadJob.DownloadState.COMPLETED);
             Assert.Equal(resumed, File.ReadAllBytes(job.FileDownload.CompletePath));
             Assert.Equal(FileDownloadJob.DownloadState.STOPPED, DownloadManager.GetJobByID(stopped.FileDownload.ID).State);
+        }
+
+        [Fact]
+        public void AJobStoppedDuringARequestThatFailsStaysStopped()
+        {
+            DownloadManager.JobTimeoutThreshold = 300;
+            DownloadManager.JobRetryInterval = 100;
+            this.Server.ResponseDelay = 1500;
+            this.Server.AddFile("slow.bin", 1000);
+            FileDownloadJob job = this.Job("slow");
+            DownloadManager.AddDownload(job);
+            WaitFor(() => this.Server.Requests.Count == 1);
+            DownloadManager.StopDownload(job.FileDownload.ID);
+
+            // Past the timeout and the retry interval.
+            Thread.Sleep(1500);
+            Assert.Equal(FileDownloadJob.DownloadState.STOPPED, job.State);
+            Assert.Single(this.Server.Requests);
         }
     }
 }

@@ -242,8 +242,10 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
                 
                 _logger.Debug(string.Format("{0} download job ran into an error - {1}",FileDownload.Name,ex));
                 // Failures are retried while the counter is below RetryLimit, which defaults to 3;
-                // once it reaches the limit the job is DEAD.
-                _dlState = GetRetryCount() < RetryLimit ? DownloadState.BROKEN : DownloadState.DEAD;
+                // once it reaches the limit the job is DEAD. A job paused, stopped or requeued
+                // meanwhile keeps that state.
+                if (_dlState == DownloadState.INPROGRESS)
+                    _dlState = GetRetryCount() < RetryLimit ? DownloadState.BROKEN : DownloadState.DEAD;
             }            
             finally
             {
