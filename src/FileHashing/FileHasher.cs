@@ -17,7 +17,7 @@ namespace FileHashing
         {
             string result = string.Empty;
             string hash;
-            FileStream stream;
+            FileStream stream = null;
             MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
             try
             {
@@ -33,6 +33,11 @@ namespace FileHashing
             catch (Exception ex)
             {
                 log.Debug("Error get file md5 - " + ex);
+            }
+            finally
+            {
+                if (stream != null)
+                    stream.Close();
             }
             return result;
         }
