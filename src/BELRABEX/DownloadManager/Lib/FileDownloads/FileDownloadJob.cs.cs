@@ -469,9 +469,7 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
         private bool PrepareDownloadProcess()
         {
             bool result = true;
-            // Convert.ToInt32 throws OverflowException once more than int.MaxValue bytes are on
-            // disk; Start catches it and the job becomes BROKEN or DEAD.
-            int bytes = Convert.ToInt32(_size);
+            long bytes = _size;
 
             _request = (HttpWebRequest)this.FileDownload.SourceURL.ToWebReq(this.GetUserAgent());
             // HttpWebRequest.Timeout is in milliseconds.
@@ -494,13 +492,13 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
 
             // Resume is used only when the server advertises byte ranges or answered 206.
             SupportsResume = _response.Headers.Get("Accept-Ranges") == "bytes" || status == 206;
-            int remoteFileSize;
+            long remoteFileSize;
 
-            if (int.TryParse(_response.Headers.Get("Content-Length"), out remoteFileSize))
+            if (long.TryParse(_response.Headers.Get("Content-Length"), out remoteFileSize))
             {
                 // A 206 reports the rest of the file, so the bytes this job already wrote are added;
                 // for example, 1000 written plus a Content-Length of 4000 gives FileSize 5000. A 200
-                // reports the whole file. A missing header, or one that does not parse as an int,
+                // reports the whole file. A missing header, or one that does not parse as a long,
                 // leaves FileSize unchanged.
                 this.FileDownload.FileSize = remoteFileSize + (status == 206 ? bytes : 0);
             }
@@ -528,7 +526,7 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
 
         private void CheckDirSetFilestream()
         {
-            int rangeStart = Convert.ToInt32(_size);
+            long rangeStart = _size;
             if (File.Exists(FileDownload.CompletePath))
             {
                 long fileSize = new FileInfo(FileDownload.CompletePath).Length;
@@ -552,7 +550,7 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
                 if (this.SupportsResume && this._size == 0)
                 {
                     this._size = fileSize;
-                    rangeStart = Convert.ToInt32(this._size);
+                    rangeStart = this._size;
                 }
             }
             else if (!Directory.Exists(this.FileDownload.Path))
