@@ -16,16 +16,16 @@ namespace DownloadQueueCore
         /// <summary>
         /// Starts at 0, so Add drops every job until SetCapacity is called.
         /// </summary>
-        private int _maxSimultaneousDownloads;
+        private int _capacity;
 
         public int GetCapacity()
         {
-            return _maxSimultaneousDownloads;
+            return _capacity;
         }
 
         public void SetCapacity(int capacity)
         {
-            _maxSimultaneousDownloads = capacity;
+            _capacity = capacity;
         }
 
         public JobQueue()
@@ -135,11 +135,11 @@ namespace DownloadQueueCore
         /// </summary>
         public bool IsReady(FileDownloadJob job)
         {
-            bool _result;
+            bool result;
 
             lock (_jobs)
             {
-                _result = true;
+                result = true;
 
                 if (job.Prerequisite != Guid.Empty)
                 {
@@ -147,14 +147,14 @@ namespace DownloadQueueCore
                     {
                         if (item.FileDownload.ID == job.Prerequisite && item.State != FileDownloadJob.DownloadState.COMPLETED)
                         {
-                            _result = false;
+                            result = false;
                             break;
                         }
                     }
                 }
             }
 
-            return _result;
+            return result;
         }
 
         public List<FileDownloadJob> GetDependents(Guid fdID)
@@ -195,24 +195,24 @@ namespace DownloadQueueCore
 
         public FileDownloadJob FindById(Guid id)
         {
-            FileDownloadJob _return;
+            FileDownloadJob result;
 
             lock (_jobs)
             {
-                _return = null;
+                result = null;
 
                 foreach (var item in _jobs)
                 {
                     if (item.FileDownload.ID == id)
                     {
-                        _return = item;
+                        result = item;
 
                         break;
                     }
                 }
             }
 
-            return _return;
+            return result;
         }
 
         /// <summary>
