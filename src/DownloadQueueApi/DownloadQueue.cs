@@ -23,11 +23,6 @@ namespace DownloadQueueApi
             return jobs.GetByState(FileDownloadJob.DownloadState.INPROGRESS).Count;
         }
 
-        public static int CompletedCountPlaceholderNotUsed()
-        {
-            return CountCompleted();
-        }
-
         public static int CountCompleted()
         {
             return jobs.GetByState(FileDownloadJob.DownloadState.COMPLETED).Count;
@@ -148,9 +143,9 @@ namespace DownloadQueueApi
             return jobs.ContainsSourceUrl(sourceURL);
         }
 
-        public static bool IsReady(FileDownloadJob FDjob)
+        public static bool IsReady(FileDownloadJob job)
         {
-            return jobs.IsReady(FDjob);
+            return jobs.IsReady(job);
         }
 
         #endregion Jobs
