@@ -222,7 +222,7 @@ namespace BELRABEX.DownloadManager.Lib
                         // and has a strictly higher numeric priority (HIGH = 1). For example,
                         // priority 1 requeues a resumable priority-2 job, but equal priorities never
                         // displace each other.
-                        if (existingJob.SupportsResume && (int)existingJob.Priority > (int)job.Priority)
+                        if (existingJob.SupportsResume && existingJob.Priority > job.Priority)
                         {
                             existingJob.Requeue();
                             startJob = true;
