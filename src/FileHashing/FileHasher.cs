@@ -16,7 +16,6 @@ namespace FileHashing
         public static string ComputeFileHash(string filePath)
         {
             string result = string.Empty;
-            string hash;
             FileStream stream = null;
             MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
             try
@@ -26,9 +25,7 @@ namespace FileHashing
                 stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 byte[] hashBytes = md5.ComputeHash(stream);
                 stream.Close();
-                hash = BitConverter.ToString(hashBytes);
-                hash = hash.Replace("-", string.Empty);
-                result = hash;
+                result = BitConverter.ToString(hashBytes).Replace("-", string.Empty);
             }
             catch (Exception ex)
             {
