@@ -208,7 +208,6 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
             this.SetRetryCount(0);
             this._size = 0;
             SupportsResume = false;
-            this.SetRetryCount(0);
             this.RetryLimit = 3;
             this.SetBrokenWaitMilliseconds(25000);
             this.TimeoutThreshold = 10000;
@@ -341,7 +340,7 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
                                                                                      
                 if ((sec % 20) == 0)
                 {
-                    _logger.Debug(string.Format("{0} is broken, restart will take place in {1} seconds.", this.FileDownload.Name, sec.ToString()));
+                    _logger.Debug(string.Format("{0} is broken, restart will take place in {1} seconds.", this.FileDownload.Name, sec));
                 }
 
                 System.Threading.Thread.Sleep(1000);
@@ -534,7 +533,7 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
                 // A file already at full size counts as COMPLETED, and no GET is sent.
                 if (fileSize == this.FileDownload.FileSize)
                 {
-                    _logger.DebugFormat("test info: download is already complete, do nothing", new object[0]);
+                    _logger.DebugFormat("test info: download is already complete, do nothing");
                     _dlState = DownloadState.COMPLETED;
                     return;
                 }
@@ -592,12 +591,12 @@ namespace BELRABEX.DownloadManager.Lib.FileDownloads
             }
         }
 
-        private void calculateProgress(long s1, long s2)
+        private void calculateProgress(long downloadedBytes, long totalBytes)
         {
             // The multiplication happens in long before the division; for example, 1500 of 6000
             // bytes gives 25. A FileSize of 0 throws DivideByZeroException, which Start turns into
             // BROKEN or DEAD.
-            Progress = Convert.ToInt32((s1 * 100) / (s2));
+            Progress = Convert.ToInt32((downloadedBytes * 100) / (totalBytes));
         }
 
         public override bool Equals(object obj)
